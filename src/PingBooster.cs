@@ -174,7 +174,7 @@ namespace FORTNITE_OPTIMIZER
                     Process.Start(psiDel)?.WaitForExit();
                     
                     // Fallback command to bulk delete
-                    ProcessStartInfo psiFallback = new ProcessStartInfo("cmd", "/c FOR /F \"tokens=*\" %i IN ('netsh advfirewall firewall show rule name^=all ^| findstr FortniteOptimizer_Block_') DO netsh advfirewall firewall delete rule name=\"%i\"")
+                    ProcessStartInfo psiFallback = new ProcessStartInfo("cmd", "/c FOR /F \"tokens=1,* delims=:\" %i IN ('netsh advfirewall firewall show rule name^=all ^| findstr FortniteOptimizer_Block_') DO FOR /F \"tokens=*\" %k IN (\"%j\") DO netsh advfirewall firewall delete rule name=\"%k\"")
                     {
                         CreateNoWindow = true,
                         UseShellExecute = false
@@ -254,6 +254,13 @@ namespace FORTNITE_OPTIMIZER
                         UseShellExecute = false
                     };
                     Process.Start(psi2)?.WaitForExit();
+
+                    ProcessStartInfo psi3 = new ProcessStartInfo("netsh", $"interface ipv4 set dns name=\"{adapterName}\" dhcp")
+                    {
+                        CreateNoWindow = true,
+                        UseShellExecute = false
+                    };
+                    Process.Start(psi3)?.WaitForExit();
                 }
                 catch { }
             });
