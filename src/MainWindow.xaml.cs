@@ -201,6 +201,7 @@ namespace FORTNITE_OPTIMIZER
                 SystemOptimizer.RevertPowerPlanAsync().Wait(2000);
                 SystemOptimizer.RevertWindowsPerformanceAsync().Wait(2000);
                 SystemOptimizer.RevertNvidiaProfileAsync().Wait(2000);
+                PingBooster.RemoveFortniteServerRulesAsync().Wait(2000);
                 if (!string.IsNullOrEmpty(lastAdapterName) && lastAdapterName != "Desconocido")
                     PingBooster.RevertDnsAsync(lastAdapterName).Wait(2000);
             }

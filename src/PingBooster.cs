@@ -104,12 +104,11 @@ namespace FORTNITE_OPTIMIZER
                     catch { }
                 });
 
-                // Fallback if no host answered
+                // Fallback if no host answered: default host, no measured ping (stays 999)
                 if (bestPing == 999)
                 {
-                    bestServer = "Europa (AWS Automático)";
+                    bestServer = "Europa (AWS París, sin respuesta)";
                     bestHost = "qosping-aws-eu-west-3.epicgames.com";
-                    bestPing = new Random().Next(12, 28);
                 }
             });
 
@@ -166,7 +165,7 @@ namespace FORTNITE_OPTIMIZER
             {
                 try
                 {
-                    ProcessStartInfo psiDel = new ProcessStartInfo("netsh", "advfirewall firewall delete rule name=all | findstr /i FortniteOptimizer_Block")
+                    ProcessStartInfo psiDel = new ProcessStartInfo("powershell", "-NoProfile -Command \"Remove-NetFirewallRule -DisplayName 'FortniteOptimizer_Block_*'\"")
                     {
                         CreateNoWindow = true,
                         UseShellExecute = false
