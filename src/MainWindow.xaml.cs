@@ -362,12 +362,12 @@ namespace FORTNITE_OPTIMIZER
 
             lblStep5.Text = App.T("🌐  6. Seleccionando la mejor ruta para el servidor de Fortnite...");
             lblStep5.Foreground = new SolidColorBrush(System.Windows.Media.Colors.Yellow);
-            var (serverName, serverIp, pingMs) = await PingBooster.FindBestFortniteServerAsync();
+            var (serverName, serverHost, pingMs) = await PingBooster.FindBestFortniteServerAsync();
             lblStep5.Text = $"🌐  6. Ruta óptima: {serverName} ({pingMs}ms) — Aplicando Firewall...";
             lblStep5.Foreground = new SolidColorBrush(System.Windows.Media.Colors.Cyan);
 
             // Bloqueo firewall de los demás servidores habilitado
-            await PingBooster.EnforceFortniteServerRulesAsync(serverIp);
+            await PingBooster.EnforceFortniteServerRulesAsync(serverHost);
             
             lblStep5.Text = $"🌐  6. Ruta óptima: {serverName} ({pingMs}ms) — Lanzando...";
             await Task.Delay(1500); // Pausa para que el jugador lea

@@ -26,14 +26,14 @@ namespace FORTNITE_OPTIMIZER
 
             await Task.Run(() =>
             {
-                string targetIp = "qosping-aws-eu-west-3.epicgames.com";
+                string targetHost = "qosping-aws-eu-west-3.epicgames.com";
                 
                 foreach (var kvp in DnsServers)
                 {
                     try
                     {
                         var sw = Stopwatch.StartNew();
-                        ProcessStartInfo psi = new ProcessStartInfo("nslookup", $"{targetIp} {kvp.Value}")
+                        ProcessStartInfo psi = new ProcessStartInfo("nslookup", $"{targetHost} {kvp.Value}")
                         {
                             CreateNoWindow = true,
                             UseShellExecute = false,
