@@ -281,13 +281,13 @@ namespace FORTNITE_OPTIMIZER
 
                     string rangesToBlock = "";
 
-                    string parisRanges = "3.8.0.0/14,3.9.0.0/16,18.130.0.0/16,35.176.0.0/15,52.56.0.0/16";
+                    string londonRanges = "3.8.0.0/14,3.9.0.0/16,18.130.0.0/16,35.176.0.0/15,52.56.0.0/16";
                     string frankRanges = "3.120.0.0/14,18.184.0.0/15,18.192.0.0/16,35.156.0.0/14,52.28.0.0/15,52.29.0.0/16,52.57.0.0/16";
-                    string londonRanges = "35.180.0.0/16,35.181.0.0/16,52.47.0.0/16";
+                    string parisRanges = "35.180.0.0/16,35.181.0.0/16,52.47.0.0/16";
 
-                    if (winner == "Paris") rangesToBlock = parisRanges + "," + frankRanges;
-                    else if (winner == "London") rangesToBlock = londonRanges + "," + frankRanges;
-                    else if (winner == "Frankfurt") rangesToBlock = londonRanges + "," + parisRanges;
+                    if (winner == "Paris") rangesToBlock = londonRanges + "," + frankRanges;
+                    else if (winner == "London") rangesToBlock = parisRanges + "," + frankRanges;
+                    else if (winner == "Frankfurt") rangesToBlock = parisRanges + "," + londonRanges;
 
                     if (!string.IsNullOrEmpty(rangesToBlock))
                     {
