@@ -83,10 +83,10 @@ namespace FORTNITE_OPTIMIZER
             trayIcon.Visible = false;
 
             var ctx = new System.Windows.Forms.ContextMenuStrip();
-            var peAbrir = new System.Windows.Forms.ToolStripMenuItem("Abrir brinevio optimizer");
-            peAbrir.Click += (s, e) => { this.Show(); this.WindowState = WindowState.Normal; this.Activate(); };
-            var peSalir = new System.Windows.Forms.ToolStripMenuItem("Salir");
-            peSalir.Click += (s, e) =>
+            var openItem = new System.Windows.Forms.ToolStripMenuItem("Abrir brinevio optimizer");
+            openItem.Click += (s, e) => { this.Show(); this.WindowState = WindowState.Normal; this.Activate(); };
+            var exitItem = new System.Windows.Forms.ToolStripMenuItem("Salir");
+            exitItem.Click += (s, e) =>
             {
                 if (isOptimizing || btnDeactivate.Visibility == Visibility.Visible)
                 {
@@ -101,9 +101,9 @@ namespace FORTNITE_OPTIMIZER
                 trayIcon.Dispose();
                 System.Windows.Application.Current.Shutdown();
             };
-            ctx.Items.Add(peAbrir);
+            ctx.Items.Add(openItem);
             ctx.Items.Add(new System.Windows.Forms.ToolStripSeparator());
-            ctx.Items.Add(peSalir);
+            ctx.Items.Add(exitItem);
             trayIcon.ContextMenuStrip = ctx;
             trayIcon.DoubleClick += (s, e) => { this.Show(); this.WindowState = WindowState.Normal; this.Activate(); };
         }
