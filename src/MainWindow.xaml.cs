@@ -213,7 +213,7 @@ namespace FORTNITE_OPTIMIZER
             App.TranslateWindow(this);
             GameModeManager.Initialize();
             // Capturar estado original de Windows ANTES de tocar nada
-            TakeSnapshotAndNotifyAsync();
+            TakeSnapshotAsync();
 
             scannerTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
             scannerTimer.Tick += (s, ev) => CheckFortnite();
@@ -221,7 +221,7 @@ namespace FORTNITE_OPTIMIZER
             CheckFortnite();
         }
 
-        private async Task TakeSnapshotAndNotifyAsync()
+        private async Task TakeSnapshotAsync()
         {
             await SystemSnapshot.CaptureAsync(force: false);
         }
